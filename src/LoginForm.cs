@@ -15,6 +15,7 @@ namespace TongueIME
         private readonly Label error;
         private readonly Button primary;
         private readonly Label switchLink;
+        private readonly Label cancel;
         private readonly Label deviceLabel;
         private readonly Label userCaption;
         private readonly Label passCaption;
@@ -87,7 +88,7 @@ namespace TongueIME
             Controls.Add(error);
 
             serverCaption = MakeLabel("服务器", 8.5f, AdminTheme.Dim);
-            serverCaption.SetBounds(28, 246, 60, 18);
+            serverCaption.SetBounds(28, 246, 46, 18);
             Controls.Add(serverCaption);
 
             serverBox = MakeTextBox();
@@ -111,7 +112,7 @@ namespace TongueIME
             primary.Click += delegate { Submit(); };
             Controls.Add(primary);
 
-            Label cancel = MakeLabel("退出", 9f, AdminTheme.Dim);
+            cancel = MakeLabel("退出", 9f, AdminTheme.Dim);
             cancel.SetBounds(250, 342, 50, 22);
             cancel.Cursor = Cursors.Hand;
             cancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
@@ -168,9 +169,9 @@ namespace TongueIME
             pass2Box.Visible = register;
 
             // Register mode shows the confirm-password row, so every control below it moves down
-            // 38 pixels and the window grows from 402 to 470 tall. The base tops here must match
+            // 68 pixels and the window grows from 402 to 470 tall. The base tops here must match
             // the SetBounds values in the constructor, or the two modes drift apart.
-            int shift = register ? 38 : 0;
+            int shift = register ? 68 : 0;
             remember.Top = 198 + shift;
             error.Top = 222 + shift;
             serverCaption.Top = 246 + shift;
@@ -178,6 +179,7 @@ namespace TongueIME
             deviceLabel.Top = 272 + shift;
             switchLink.Top = 342 + shift;
             primary.Top = 336 + shift;
+            cancel.Top = 342 + shift;
             ClientSize = new Size(460, register ? 470 : 402);
 
             if (register)

@@ -11,7 +11,7 @@ namespace TongueIME
         /// FindWindow matches this exact title, so a second launch can only raise the running
         /// window while its form title equals this string.
         /// </summary>
-        const string WindowTitle = "金话匣 · 边写边译";
+        internal const string WindowTitle = "金话匣 · 边写边译";
 
         [DllImport("user32.dll")] static extern bool SetProcessDPIAware();
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -22,7 +22,7 @@ namespace TongueIME
         [STAThread]
         static void Main(string[] args)
         {
-            SetProcessDPIAware();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetProcessDPIAware();
             // Adds TLS 1.2 to the enabled protocols without removing the others.
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
             bool tray = false;
@@ -44,6 +44,7 @@ namespace TongueIME
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 UserStore.Initialize();
+                AuthServer.Start();
                 AuthClient.Load();
                 string account;
                 string restored;
@@ -62,8 +63,9 @@ namespace TongueIME
                 // A restored or returned account that is null or empty ends the program before any
                 // window opens.
                 if (string.IsNullOrEmpty(account)) return;
-                UserStore.EnsureUserNamed(account);
+                if (!UserStore.EnsureUserNamed(account)) return;
                 Application.Run(new ImeForm(tray, account));
+                AuthServer.Stop();
             }
         }
     }
