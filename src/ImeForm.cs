@@ -134,6 +134,9 @@ namespace TongueIME
                 refresh.Stop();
                 trayIcon.Dispose();
                 LocalModel.Stop();
+                // Under Mono the message loop can outlive the main window once dialogs have been
+                // nested over it; ending the loop this window runs in makes closing it end the program.
+                if (Application.MessageLoop) Application.ExitThread();
             };
             LocalModel.StartAsync();
             if (!AuthClient.Offline) AuthClient.StartHeartbeat();

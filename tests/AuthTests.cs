@@ -194,9 +194,11 @@ namespace TongueIME.Tests
         {
             AuthServer.Stop();
             TcpListener blocker = new TcpListener(IPAddress.Any, AuthServer.Port);
-            blocker.Start();
             try
             {
+                // Earlier connections to the port may still be in TIME_WAIT.
+                blocker.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                blocker.Start();
                 AuthServer.Start();
                 Assert.False(AuthServer.Running);
                 Assert.NotEqual("", AuthServer.LastError);

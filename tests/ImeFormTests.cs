@@ -15,6 +15,9 @@ namespace TongueIME.Tests
         {
             ImeForm form = new ImeForm(tray, AuthClient.Username);
             form.Show();
+            // The window's own start of the model finishes before the test goes on, so that
+            // closing the window stops the stand-in it launched.
+            Assert.True(LocalModel.EnsureStarted());
             return form;
         }
 
