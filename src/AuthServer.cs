@@ -12,7 +12,6 @@ namespace TongueIME
     public static class AuthServer
     {
         public const int Port = 8765;
-        const string TimeFormat = "yyyy-MM-dd HH:mm";
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static HttpListener listener;
 
@@ -105,48 +104,52 @@ namespace TongueIME
 
         static ApiReply Login(Dictionary<string, object> body)
         {
-            string username = Str(body, "username").Trim();
-            string password = Str(body, "password");
+            string username = AuthClient.Str(body, "username").Trim();
+            string password = AuthClient.Str(body, "password");
             return AuthStore.Update(db =>
             {
                 AuthAccount account = AuthStore.FindIn(db, username);
                 if (account == null) return Refuse("no_account", "账号不存在");
                 if (!AuthStore.CheckPassword(password, account.Salt, account.Hash)) return Refuse("bad_password", "密码错误");
-                ApiReply refusal = Refusal(account);
-                if (refusal != null) return refusal;
-
-                // The same device's older session is replaced; past the device limit the
-                // earliest-created session is dropped.
-                string deviceId = Str(body, "device_id");
-                string now = DateTime.Now.ToString(TimeFormat);
-                foreach (AuthSession old in AuthStore.SessionsOf(db, account.Username))
-                    if (old.DeviceId == deviceId) db.Sessions.Remove(old);
-                AuthSession session = new AuthSession();
-                session.Token = AuthStore.RandomHex(24);
-                session.Username = account.Username;
-                session.DeviceId = deviceId;
-                session.DeviceName = Str(body, "device_name");
-                session.Created = now;
-                session.LastSeen = now;
-                db.Sessions.Add(session);
-                int max = Math.Max(1, account.MaxDevices);
-                List<AuthSession> mine = AuthStore.SessionsOf(db, account.Username);
-                for (int i = 0; i < mine.Count - max; i++) db.Sessions.Remove(mine[i]);
-                account.LastLogin = now;
-                return new ApiReply(true).Set("token", session.Token).Set("username", account.Username)
-                    .Set("expires_at", account.ExpiresAt).Set("max_devices", max).Set("devices", Math.Min(mine.Count, max));
+                return Refusal(account) ?? OpenSession(db, account, body);
             });
         }
 
         static ApiReply Register(Dictionary<string, object> body)
         {
-            string username = Str(body, "username").Trim();
-            string password = Str(body, "password");
+            string username = AuthClient.Str(body, "username").Trim();
+            string password = AuthClient.Str(body, "password");
             if (username.Length < 2) return Refuse("short_username", "账号至少 2 个字符");
             if (password.Length < 6) return Refuse("short_password", "密码至少 6 位");
             string error = AuthStore.Create(username, password, AuthClient.OfflineTrialDays, 1, "");
             if (error != null) return Refuse("exists", error);
-            return Login(body);
+            return AuthStore.Update(db => OpenSession(db, AuthStore.FindIn(db, username), body));
+        }
+
+        /// <summary>
+        /// A new session for the device. The same device's older session is replaced; past the
+        /// device limit the earliest-created session is dropped.
+        /// </summary>
+        static ApiReply OpenSession(AuthDb db, AuthAccount account, Dictionary<string, object> body)
+        {
+            string deviceId = AuthClient.Str(body, "device_id");
+            string now = DateTime.Now.ToString(AuthStore.TimeFormat);
+            foreach (AuthSession old in AuthStore.SessionsOf(db, account.Username))
+                if (old.DeviceId == deviceId) db.Sessions.Remove(old);
+            AuthSession session = new AuthSession();
+            session.Token = AuthStore.RandomHex(24);
+            session.Username = account.Username;
+            session.DeviceId = deviceId;
+            session.DeviceName = AuthClient.Str(body, "device_name");
+            session.Created = now;
+            session.LastSeen = now;
+            db.Sessions.Add(session);
+            int max = Math.Max(1, account.MaxDevices);
+            List<AuthSession> mine = AuthStore.SessionsOf(db, account.Username);
+            for (int i = 0; i < mine.Count - max; i++) db.Sessions.Remove(mine[i]);
+            account.LastLogin = now;
+            return new ApiReply(true).Set("token", session.Token).Set("username", account.Username)
+                .Set("expires_at", account.ExpiresAt).Set("max_devices", max).Set("devices", Math.Min(mine.Count, max));
         }
 
         /// <summary>
@@ -155,8 +158,8 @@ namespace TongueIME
         /// </summary>
         static ApiReply Heartbeat(Dictionary<string, object> body)
         {
-            string token = Str(body, "token");
-            string deviceId = Str(body, "device_id");
+            string token = AuthClient.Str(body, "token");
+            string deviceId = AuthClient.Str(body, "device_id");
             return AuthStore.Update(db =>
             {
                 AuthSession session = db.Sessions.Find(s => s.Token == token && s.DeviceId == deviceId);
@@ -169,14 +172,14 @@ namespace TongueIME
                     db.Sessions.Remove(session);
                     return refusal;
                 }
-                session.LastSeen = DateTime.Now.ToString(TimeFormat);
+                session.LastSeen = DateTime.Now.ToString(AuthStore.TimeFormat);
                 return new ApiReply(true).Set("username", account.Username).Set("expires_at", account.ExpiresAt);
             });
         }
 
         static ApiReply Logout(Dictionary<string, object> body)
         {
-            string token = Str(body, "token");
+            string token = AuthClient.Str(body, "token");
             AuthStore.Update(db => db.Sessions.RemoveAll(s => s.Token == token));
             return new ApiReply(true);
         }
@@ -191,12 +194,6 @@ namespace TongueIME
         static ApiReply Refuse(string code, string message)
         {
             return new ApiReply(false).Set("code", code).Set("message", message);
-        }
-
-        static string Str(Dictionary<string, object> map, string key)
-        {
-            object value;
-            return map.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : "";
         }
     }
 }

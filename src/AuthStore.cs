@@ -10,7 +10,7 @@ namespace TongueIME
     // 授权服务的账号库：账号和会话一起存在 AuthClient.DataDir 下的 auth.json，密码只存加盐的 PBKDF2
     public static class AuthStore
     {
-        const string TimeFormat = "yyyy-MM-dd HH:mm";
+        internal const string TimeFormat = "yyyy-MM-dd HH:mm";
         /// <summary>
         /// ExpiresAt of a permanent account. It is sent to clients as it stands, so their status
         /// line reads it too.
@@ -97,7 +97,7 @@ namespace TongueIME
 
         public static bool Kick(string username)
         {
-            return Change(username, (db, account) => db.Sessions.RemoveAll(s => SameName(s.Username, account.Username)));
+            return Change(username, EndSessions);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace TongueIME
             {
                 account.Salt = salt;
                 account.Hash = hash;
-                db.Sessions.RemoveAll(s => SameName(s.Username, account.Username));
+                EndSessions(db, account);
             });
         }
 
@@ -122,7 +122,7 @@ namespace TongueIME
             return Change(username, (db, account) =>
             {
                 db.Accounts.Remove(account);
-                db.Sessions.RemoveAll(s => SameName(s.Username, account.Username));
+                EndSessions(db, account);
             });
         }
 
@@ -220,6 +220,11 @@ namespace TongueIME
             if (db.Accounts == null) db.Accounts = new List<AuthAccount>();
             if (db.Sessions == null) db.Sessions = new List<AuthSession>();
             return db;
+        }
+
+        static void EndSessions(AuthDb db, AuthAccount account)
+        {
+            db.Sessions.RemoveAll(s => SameName(s.Username, account.Username));
         }
 
         static bool Change(string username, Action<AuthDb, AuthAccount> change)

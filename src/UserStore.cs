@@ -40,7 +40,6 @@ namespace TongueIME
     // 本机用户库：整台电脑一个文件，所有 Windows 账户共用；每次调用都重新读文件，所以别的账户改的内容这里也能看到
     public static class UserStore
     {
-        const string TimeFormat = "yyyy-MM-dd HH:mm";
         static readonly object Sync = new object();
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static string currentSid;
@@ -75,7 +74,7 @@ namespace TongueIME
                 UserRecord record = new UserRecord();
                 record.Sid = CurrentSid;
                 record.Username = "";
-                record.Created = DateTime.Now.ToString(TimeFormat);
+                record.Created = DateTime.Now.ToString(AuthStore.TimeFormat);
                 record.ExpiresAt = "";
                 record.LastActive = "";
                 db.Users.Add(record);
@@ -137,7 +136,7 @@ namespace TongueIME
         {
             return ChangeUser(sid, user =>
             {
-                user.ExpiresAt = expiry.ToString(TimeFormat);
+                user.ExpiresAt = expiry.ToString(AuthStore.TimeFormat);
                 user.AdminOverride = permanent ? 1 : 0;
             });
         }
@@ -155,7 +154,7 @@ namespace TongueIME
             ChangeUser(CurrentSid, user =>
             {
                 user.Translations++;
-                user.LastActive = DateTime.Now.ToString(TimeFormat);
+                user.LastActive = DateTime.Now.ToString(AuthStore.TimeFormat);
             });
         }
 

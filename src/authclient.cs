@@ -639,7 +639,7 @@ namespace TongueIME
             }
         }
 
-        static string Str(Dictionary<string, object> map, string key)
+        internal static string Str(Dictionary<string, object> map, string key)
         {
             object v;
             if (map == null || !map.TryGetValue(key, out v) || v == null) return "";
