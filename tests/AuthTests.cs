@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -72,6 +73,16 @@ namespace TongueIME.Tests
             DateTime trialEnd = DateTime.Now.AddDays(AuthClient.OfflineTrialDays);
             Assert.InRange(DateTime.Parse(account.ExpiresAt), trialEnd.AddMinutes(-2), trialEnd);
             Assert.Equal(AuthClient.DeviceName, AuthStore.OnlineDevices(name));
+            // The login window's register mode moves every row below the confirm box clear of it.
+            using (LoginForm form = new LoginForm())
+            {
+                form.Show();
+                Label link = TestEnv.All<Label>(form).Single(l => l.Text == "没有账号？注册试用");
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { EventArgs.Empty });
+                TextBox confirm = TestEnv.All<TextBox>(form).Single(b => b.AccessibleName == "确认密码");
+                Assert.True(confirm.Visible);
+                Assert.DoesNotContain(TestEnv.All<Control>(form), c => c != confirm && c.Visible && c.Bounds.IntersectsWith(confirm.Bounds));
+            }
         }
 
         [Fact]
