@@ -33,12 +33,7 @@ namespace TongueIME
         public static bool NetLost;
         public static string SyncNote = "";
 
-        static Action<string> cs;
-        public static event Action<string> Locked
-        {
-            add { Action<string> o, n; do { o = cs; n = (Action<string>)Delegate.Combine(o, value); } while (Interlocked.CompareExchange(ref cs, n, o) != o); }
-            remove { Action<string> o, n; do { o = cs; n = (Action<string>)Delegate.Remove(o, value); } while (Interlocked.CompareExchange(ref cs, n, o) != o); }
-        }
+        public static event Action<string> Locked;
 
         public static string DataDir
         {
@@ -321,7 +316,7 @@ namespace TongueIME
             }
             StopHeartbeat();
             DeleteSessionFile();
-            Action<string> a = cs;
+            Action<string> a = Locked;
             if (a != null) a(r.Message);
         }
 
