@@ -558,11 +558,10 @@ namespace TongueIME
         {
             AuthResult result = new AuthResult();
             if (ServerUrl.Length == 0) { result.Message = "未配置授权服务器"; return result; }
-            HttpWebRequest req = null;
             try
             {
                 byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(payload));
-                req = (HttpWebRequest)WebRequest.Create(ServerUrl + path);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ServerUrl + path);
                 req.Method = "POST";
                 req.ContentType = "application/json; charset=utf-8";
                 req.ContentLength = body.Length;
@@ -570,9 +569,9 @@ namespace TongueIME
                 req.ReadWriteTimeout = 8000;
                 req.KeepAlive = false;
                 req.UserAgent = "SolleNex/1.0";
-                using (System.IO.Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+                using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-                using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     Fill(result, sr.ReadToEnd());
             }
             catch (WebException wex)
@@ -581,7 +580,7 @@ namespace TongueIME
                 {
                     if (wex.Response != null)
                     {
-                        using (System.IO.StreamReader sr = new System.IO.StreamReader(wex.Response.GetResponseStream(), Encoding.UTF8))
+                        using (StreamReader sr = new StreamReader(wex.Response.GetResponseStream(), Encoding.UTF8))
                             Fill(result, sr.ReadToEnd());
                         if (result.Message.Length == 0) result.Message = "服务器返回错误";
                         return result;
