@@ -289,7 +289,7 @@ namespace TongueIME
                 {
                     DialogResult pick = MessageBox.Show(
                         "连不上授权服务器。\n\n" +
-                        "要在这台电脑上创建离线账号吗？离线账号可以正常使用 " + 3 + " 天，" +
+                        "要在这台电脑上创建离线账号吗？离线账号可以正常使用 " + AuthClient.OfflineTrialDays + " 天，" +
                         "以后服务器能连上时会自动转成正式账号。",
                         "金话匣", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (pick == DialogResult.Yes)
